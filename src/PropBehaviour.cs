@@ -1,0 +1,7 @@
+using UnityEngine;
+
+/// <summary>
+/// The prop's Unity component, referenced by PropPrototype.prefab.
+/// </summary>
+public class PropBehaviour : MonoBehaviour {
+}
