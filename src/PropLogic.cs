@@ -64,7 +64,7 @@ public static class PropLogic {
                         // so a craft that is interrupted starts its full duration again.
                         if (world.get(prop->getNode(0))->satisfied &&
                             prop->data.itemMaker.storedCount < prop->data.itemMaker.maxStored &&
-                            prop->data.itemMaker.inputCount > getComponentCostToMakeRecipe(prop)) {
+                            prop->data.itemMaker.inputCount >= getComponentCostToMakeRecipe(prop)) {
                             if (prop->data.itemMaker.nextMakeTick == ulong.MaxValue) {
                                 prop->data.itemMaker.nextMakeTick = world.data.currentTick + getTickCountToMakeRecipe(prop);
                             }
@@ -74,7 +74,7 @@ public static class PropLogic {
 
                         if (world.data.currentTick < prop->data.itemMaker.nextMakeTick ||
                             prop->data.itemMaker.storedCount >= prop->data.itemMaker.maxStored ||
-                            prop->data.itemMaker.inputCount <= getComponentCostToMakeRecipe(prop)) {
+                            prop->data.itemMaker.inputCount < getComponentCostToMakeRecipe(prop)) {
                             // continue skips the rest of this prop's case; the loop goes on to the
                             // next prop.
                             continue;

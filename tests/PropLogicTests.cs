@@ -42,6 +42,24 @@ public unsafe class PropLogicTests {
     }
 
     [Fact]
+    public void pipeMakerCraftsWithExactlyTheRecipesCost() {
+        var world = new World();
+        var maker = powered(world, PropPrototypeId.PipeMaker);
+        world.data.inventory.adjustCount(InventoryItemPrototypeId.OverrideModule, 2);
+        PropLogic.trySetUpgradeSlot(world, maker, 0, true);
+        PropLogic.trySetUpgradeSlot(world, maker, 1, true);
+        // PowerCell costs 10 components and takes 120 seconds, a quarter of that with both upgrades.
+        PropLogic.trySetNewRecipeIndex(world, maker, 3);
+        world.data.inventory.adjustCount(InventoryItemPrototypeId.Component, 10);
+        PropLogic.tryInsertInput(world, maker);
+
+        tick(world, 30 * 60 + 1);
+        PropLogic.tryCollectItems(world, maker);
+        Assert.Equal(1, world.data.inventory.getCount(InventoryItemPrototypeId.PowerCell));
+        Assert.Equal(0, maker->data.itemMaker.inputCount);
+    }
+
+    [Fact]
     public void sourceRefillsAndHandsOutOneItemPerCollect() {
         var world = new World();
         var source = place(world, PropPrototypeId.CollectableRedSource);
