@@ -34,11 +34,10 @@ static unsafe class Build {
         return prop;
     }
 
-    public static void tick(World world, int ticks) {
+    /// <summary>Plays Unity's part: calls FixedUpdate once per tick.</summary>
+    public static void tick(WorldBehaviour game, int ticks) {
         for (var i = 0; i < ticks; i++) {
-            NodeLogic.updateBuckets(world);
-            PropLogic.update(world);
-            world.data.currentTick++;
+            game.FixedUpdate();
         }
     }
 }

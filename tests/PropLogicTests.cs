@@ -15,18 +15,19 @@ public unsafe class PropLogicTests {
 
     [Fact]
     public void pipeMakerCraftsCollectsAndChangesRecipe() {
-        var world = new World();
+        var game = new WorldBehaviour();
+        var world = game.world;
         var maker = powered(world, PropPrototypeId.PipeMaker);
-        tick(world, 1);
+        tick(game, 1);
         world.data.inventory.adjustCount(InventoryItemPrototypeId.Component, 12);
         PropLogic.tryInsertInput(world, maker);
         Assert.Equal(10, maker->data.itemMaker.inputCount);
         Assert.Equal(2, world.data.inventory.getCount(InventoryItemPrototypeId.Component));
 
         // A Pipe takes 3 seconds.
-        tick(world, 3 * 60);
+        tick(game, 3 * 60);
         Assert.Equal(0, maker->data.itemMaker.storedCount);
-        tick(world, 1);
+        tick(game, 1);
         Assert.Equal(1, maker->data.itemMaker.storedCount);
         Assert.Equal(9, maker->data.itemMaker.inputCount);
 
@@ -43,7 +44,8 @@ public unsafe class PropLogicTests {
 
     [Fact]
     public void pipeMakerCraftsWithExactlyTheRecipesCost() {
-        var world = new World();
+        var game = new WorldBehaviour();
+        var world = game.world;
         var maker = powered(world, PropPrototypeId.PipeMaker);
         world.data.inventory.adjustCount(InventoryItemPrototypeId.OverrideModule, 2);
         PropLogic.trySetUpgradeSlot(world, maker, 0, true);
@@ -53,7 +55,7 @@ public unsafe class PropLogicTests {
         world.data.inventory.adjustCount(InventoryItemPrototypeId.Component, 10);
         PropLogic.tryInsertInput(world, maker);
 
-        tick(world, 30 * 60 + 1);
+        tick(game, 30 * 60 + 1);
         PropLogic.tryCollectItems(world, maker);
         Assert.Equal(1, world.data.inventory.getCount(InventoryItemPrototypeId.PowerCell));
         Assert.Equal(0, maker->data.itemMaker.inputCount);
@@ -61,13 +63,14 @@ public unsafe class PropLogicTests {
 
     [Fact]
     public void sourceRefillsAndHandsOutOneItemPerCollect() {
-        var world = new World();
+        var game = new WorldBehaviour();
+        var world = game.world;
         var source = place(world, PropPrototypeId.CollectableRedSource);
         source->data.refreshable.maxAmount = 2;
         source->data.refreshable.refreshTicks = 60;
         source->data.refreshable.givenItem = (int) InventoryItemPrototypeId.Component;
 
-        tick(world, 61);
+        tick(game, 61);
         Assert.Equal(2, source->data.refreshable.storedAmount);
         for (var i = 0; i < 3; i++) {
             PropLogic.tryCollectItems(world, source);
@@ -76,29 +79,30 @@ public unsafe class PropLogicTests {
         Assert.Equal(2, world.data.inventory.getCount(InventoryItemPrototypeId.Component));
         Assert.Equal(0, source->data.refreshable.storedAmount);
 
-        tick(world, 61);
+        tick(game, 61);
         Assert.Equal(1, source->data.refreshable.storedAmount);
 
         // Its upgrade slot stops the refill.
         PropLogic.trySetUpgradeSlot(world, source, 0, true);
-        tick(world, 120);
+        tick(game, 120);
         Assert.Equal(1, source->data.refreshable.storedAmount);
     }
 
     [Fact]
     public void poweredResearchNodeWithHackSpikeUnlocks() {
-        var world = new World();
+        var game = new WorldBehaviour();
+        var world = game.world;
         var research = powered(world, PropPrototypeId.ResearchNodeUnlockPlatforms);
-        tick(world, 1);
+        tick(game, 1);
         Assert.False(world.data.researchData.platforms);
 
         world.data.inventory.adjustCount(InventoryItemPrototypeId.HackSpike, 1);
         PropLogic.trySetUpgradeSlot(world, research, 0, true);
-        tick(world, 1);
+        tick(game, 1);
         Assert.True(world.data.researchData.platforms);
 
         NodeLogic.disconnect(world, world.get(research->getNode(0))->getConnectionPoint(0));
-        tick(world, 1);
+        tick(game, 1);
         Assert.False(world.data.researchData.platforms);
     }
 
