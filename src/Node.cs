@@ -77,11 +77,8 @@ public struct Node {
         return firstPointType(world) == ConnectionPointType.IntermediateConnection;
     }
 
-    private unsafe ConnectionPointType? firstPointType(World world) {
-        if (connectionPointCount == 0) {
-            return null;
-        }
-
+    /// <summary>addNode rejects an empty list, so every node has a first point.</summary>
+    private unsafe ConnectionPointType firstPointType(World world) {
         return world.get(connectionPoints[0])->PointPrototype.connectionType;
     }
 

@@ -36,7 +36,8 @@ public readonly record struct PropHandle(int index, int generation) : IHandle<Pr
 
 /// <summary>
 /// Every slot ever made, in fixed-size blocks of unmanaged memory that never move, so a pointer
-/// to an item stays valid while other items are allocated.
+/// to an item stays valid while other items are allocated. Blocks are never freed: the world lives as
+/// long as the game, and a pointer handed out must not outlive its block.
 /// </summary>
 public unsafe class Slabs<T> where T : unmanaged {
     private const int BLOCK_SIZE = 256;
@@ -53,12 +54,6 @@ public unsafe class Slabs<T> where T : unmanaged {
         }
 
         return size++;
-    }
-
-    ~Slabs() {
-        foreach (var block in blocks) {
-            NativeMemory.Free((void*) block);
-        }
     }
 }
 
