@@ -500,7 +500,7 @@ public static class NodeLogic {
     /// <summary>
     /// One tick of bucket levels. It changes by at most one step each way per tick, so filling and
     /// draining together leave the level unchanged. Dirty is raised only when a bucket crosses the
-    /// empty boundary, because that is the only level change the solver reads.
+    /// empty or full boundary, because those are the only level changes the solver reads.
     /// </summary>
     public static void updateBuckets(World world) {
         updateIfNeeded(world);
@@ -509,6 +509,7 @@ public static class NodeLogic {
                 var node = world.nodes.slabs.get(i);
                 if (node->slabHeader.allocated && node->isBucket(world)) {
                     bool empty = node->bucketAmount == 0;
+                    bool full = node->bucketAmount >= BUCKET_MAX;
 
                     if (node->bucketFilling) {
                         node->bucketAmount++;
@@ -523,7 +524,7 @@ public static class NodeLogic {
                     node->bucketAmount = Math.Clamp(node->bucketAmount, 0, BUCKET_MAX);
 
                     var nowEmtpy = node->bucketAmount == 0;
-                    if (empty != nowEmtpy) {
+                    if (empty != nowEmtpy || full != node->bucketAmount >= BUCKET_MAX) {
                         world.data.dirty = true;
                     }
                 }

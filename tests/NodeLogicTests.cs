@@ -76,6 +76,8 @@ public unsafe class NodeLogicTests {
 
         Assert.Equal(NodeLogic.BUCKET_MAX, world.get(bucket)->bucketAmount);
         Assert.Equal(FluidPrototypeId.Spark, world.get(bucket)->bucketItem);
+        Assert.False(world.get(pointOf(world, bucket, 0))->consuming);
+        Assert.False(world.get(pointOf(world, producer, 0))->consuming);
 
         link(world, bucket, 1, consumer, 0);
         NodeLogic.disconnect(world, pointOf(world, producer, 0));
