@@ -8,7 +8,6 @@ public enum InventoryItemPrototypeId {
     OverrideModule = 4,
     PowerCell = 5,
     DisintegratorCharge = 6,
-    /// <summary>PropLogic.setupProp gives a PlaceableLamp junk.givenItem = 16.</summary>
     LightUnit = 16
 }
 

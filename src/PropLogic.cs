@@ -31,7 +31,7 @@ public static class PropLogic {
                 break;
             }
             case PropPrototypeId.PlaceableLamp: {
-                prop->data.junk.givenItem = 16;
+                prop->data.junk.givenItem = (int)InventoryItemPrototypeId.LightUnit;
                 break;
             }
             case PropPrototypeId.CollectableRedSource:
