@@ -328,7 +328,7 @@ public static class NodeLogic {
                                             break;
                                         }
 
-                                        var foundSatConnection = false;
+                                        var foundIdleOutput = false;
 
                                         var containingNode = world.tryGet(connection->owner);
                                         for (var connIndex = 0; connIndex < containingNode->connectionPointCount; connIndex++) {
@@ -336,12 +336,12 @@ public static class NodeLogic {
                                             var otherCon = world.get(conHandleOther);
                                             if (otherCon->PointPrototype.connectionType == ConnectionPointType.Output &&
                                                 !otherCon->consuming) {
-                                                foundSatConnection = true;
+                                                foundIdleOutput = true;
                                                 break;
                                             }
                                         }
 
-                                        if (foundSatConnection) {
+                                        if (foundIdleOutput) {
                                             break;
                                         }
 
@@ -406,14 +406,14 @@ public static class NodeLogic {
                         if (node->isBucket(world)) {
                             for (int connIndex = 0; connIndex < node->connectionPointCount; connIndex++) {
                                 var conHandle = node->getConnectionPoint(connIndex);
-                                var conection = world.get(conHandle);
+                                var connection = world.get(conHandle);
 
                                 if (!node->bucketFilling &&
-                                    conection->PointPrototype.connectionType == ConnectionPointType.BucketInput &&
-                                    conection->satisfied) {
+                                    connection->PointPrototype.connectionType == ConnectionPointType.BucketInput &&
+                                    connection->satisfied) {
                                     node->bucketFilling = true;
-                                    if (node->bucketItem != conection->currentItemType) {
-                                        node->bucketItem = conection->currentItemType;
+                                    if (node->bucketItem != connection->currentItemType) {
+                                        node->bucketItem = connection->currentItemType;
                                         node->bucketAmount = 0;
                                         node->satisfied = false;
                                     }
@@ -422,8 +422,8 @@ public static class NodeLogic {
                                 }
 
                                 if (!node->bucketDraining &&
-                                    conection->PointPrototype.connectionType == ConnectionPointType.BucketOutput &&
-                                    conection->consuming) {
+                                    connection->PointPrototype.connectionType == ConnectionPointType.BucketOutput &&
+                                    connection->consuming) {
                                     node->bucketDraining = true;
                                     changed = true;
                                 }
@@ -523,8 +523,8 @@ public static class NodeLogic {
 
                     node->bucketAmount = Math.Clamp(node->bucketAmount, 0, BUCKET_MAX);
 
-                    var nowEmtpy = node->bucketAmount == 0;
-                    if (empty != nowEmtpy || full != node->bucketAmount >= BUCKET_MAX) {
+                    var nowEmpty = node->bucketAmount == 0;
+                    if (empty != nowEmpty || full != node->bucketAmount >= BUCKET_MAX) {
                         world.data.dirty = true;
                     }
                 }
