@@ -7,14 +7,14 @@ using UnityEngine;
 public static class PropLogic {
     /// <summary>
     /// Creates one node per node prototype and links it back to the prop, so node index i matches
-    /// src.nodes[i] and prop-&gt;getNode(i).
+    /// prototype.nodes[i] and prop-&gt;getNode(i).
     /// </summary>
     public static unsafe void setupProp(World world, Prop* prop){
-        var src = PropPrototypes.instance[prop->prototypeId];
+        var prototype = PropPrototypes.instance[prop->prototypeId];
         
-        for(var i = 0; i < src.nodes.Count; i++){
-            var node = src.nodes[i];
-            var handle = NodeLogic.addNode(world, node.connections);
+        for(var i = 0; i < prototype.nodes.Count; i++){
+            var nodePrototype = prototype.nodes[i];
+            var handle = NodeLogic.addNode(world, nodePrototype.connections);
             world.get(handle)->owner = prop->getHandleToSelf();
             world.get(handle)->indexInOwner = i;
             
@@ -175,7 +175,7 @@ public static class PropLogic {
                     break;
                 }
 
-                return hasConnectedSparkInput(world, node);
+                return hasSatisfiedSparkInput(world, node);
             case PropPrototypeId.SourceMulti: {
                 // Output 0 of SourceMulti is always live; output n is live when upgrade slot n-1
                 // is set.
@@ -190,7 +190,7 @@ public static class PropLogic {
         return node->satisfied;
     }
 
-    private static unsafe bool hasConnectedSparkInput(World world, Node* node) {
+    private static unsafe bool hasSatisfiedSparkInput(World world, Node* node) {
         for (int k = 0; k < node->connectionPointCount; k++) {
             var otherHandle = node->getConnectionPoint(k);
             var otherConnection = world.get(otherHandle);
