@@ -154,15 +154,13 @@ public static class NodeLogic {
     /// cleared, even when it was already unlinked.
     /// </summary>
     public static unsafe void disconnect(World world, ConnectionPoint* a) {
-        unsafe{
-            var otherConnection = world.tryGet(a->connectedTo);
-            if (otherConnection != null) {
-                otherConnection->connectedTo = ConnectionPointHandle.Null;
-            }
-
-            a->connectedTo = ConnectionPointHandle.Null;
-            world.data.dirty = true;
+        var otherConnection = world.tryGet(a->connectedTo);
+        if (otherConnection != null) {
+            otherConnection->connectedTo = ConnectionPointHandle.Null;
         }
+
+        a->connectedTo = ConnectionPointHandle.Null;
+        world.data.dirty = true;
     }
 
     /// <summary>
